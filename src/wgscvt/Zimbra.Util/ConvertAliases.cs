@@ -122,7 +122,7 @@ namespace Priveren.Web.Utility
 
         private static string getAliasesPath(string directory)
         {
-            return string.Format("{0}\\{1}", directory, AliasesFileName);
+            return Path.Combine(directory, AliasesFileName);
         }
 
         private static void setUserInformation(string domain, string user)
@@ -873,8 +873,8 @@ namespace Priveren.Web.Utility
 
 
                                                 message("Retrieving domain users...");
-                                                message("Path: {0}", useTopDir ? topDir : topDir + "\\users");
-                                                string[] dirs = useTopDir ? Directory.GetDirectories(topDir) : Directory.GetDirectories(topDir + "\\users");
+                                                message("Path: {0}", useTopDir ? topDir : Path.Combine(topDir, "users"));
+                                                string[] dirs = useTopDir ? Directory.GetDirectories(topDir) : Directory.GetDirectories(Path.Combine(topDir, "users"));
 
                                                 message("{0} user(s) (folder(s)) found", dirs.Length);
 
@@ -883,7 +883,7 @@ namespace Priveren.Web.Utility
                                                 // iterate thru user directories
                                                 foreach (string userDir in dirs)
                                                 {
-                                                    string user = userDir.Substring(userDir.LastIndexOf("\\") + 1);
+                                                    string user = Path.GetFileName(userDir);
 
                                                     message("User {0} verified", user);
 
@@ -1149,11 +1149,15 @@ namespace Priveren.Web.Utility
             if (update)
             { 
                 if (updateDatabase() != 0)
+                {
+                    sw.Close();
                     return 1;
+                }
             }
 
             if (noConvert)
             {
+                sw.Close();
                 return 0;
             }
 
