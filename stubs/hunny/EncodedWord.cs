@@ -14,7 +14,7 @@ namespace Hunny.Base
             bytes = Encoding.GetEncoding(charset).GetBytes(text);
         }
 
-        public byte[] GetBytes()
+        internal byte[] GetBytes()
         {
             return bytes;
         }
