@@ -83,10 +83,11 @@ SQLRETURN SQL_API SQLError(SQLHENV env, SQLHDBC dbc, SQLHSTMT stmt, SQLCHAR *sta
     SQLRETURN (*sqlite)(SQLHENV, SQLHDBC, SQLHSTMT, SQLCHAR *, SQLINTEGER *, SQLCHAR *,
         SQLSMALLINT, SQLSMALLINT *) = dlsym(RTLD_NEXT, "SQLError");
     SQLRETURN rc = sqlite(env, dbc, stmt, state, native, message, size, length);
+    static const char duplicate[] = "duplicate column name: ";
     char *p, column[128];
 
-    if (message != NULL && (p = strstr((char *)message, "duplicate column name: ")) != NULL &&
-        sscanf(p + 23, "%127s", column) == 1)
+    if (message != NULL && (p = strstr((char *)message, duplicate)) != NULL &&
+        sscanf(p + sizeof duplicate - 1, "%127s", column) == 1)
     {
         snprintf(p, size - (p - (char *)message), "Field '%s' already exists in table.", column);
         if (length != NULL)
