@@ -167,16 +167,18 @@ namespace WgsCvt.Tests
         }
 
         [Fact]
-        public void TestOptionListsTheAliasesAndAddsNoContact()
+        public void TestOptionListsTheAliasesAndChangesNothing()
         {
+            Sqlite("wgs.db", "insert into Users (Name, LoginName, WorkgroupShareUser) values ('old', 'old@example.com', 0);");
             Domain("example.com");
             Aliases("example.com/users/alice", "\"Carol\" <carol@example.org>", "[Team] <frank@example.org>,<grace@example.org>");
 
-            var run = Run("/update", "/test");
+            var run = Run("/test");
 
             Assert.Contains("Email address Carol - <carol@example.org>", run.Log);
             Assert.Contains("Distribution list Team - <frank@example.org>,<grace@example.org>", run.Log);
-            Assert.Equal("0", Sqlite("wgs.db", "select count(*) from Contacts;"));
+            Assert.Equal("old@example.com|0|0|0", Sqlite("wgs.db", "select LoginName, WorkgroupShareUser, " +
+                "(select count(*) from Folders), (select count(*) from Contacts) from Users;"));
         }
 
         [Fact]

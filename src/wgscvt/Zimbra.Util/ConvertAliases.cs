@@ -432,7 +432,7 @@ namespace Priveren.Web.Utility
 
         private static void processEmailAddress(string domain, string user, string address)
         {
-            if (userId == 0)
+            if (!test && userId == 0)
             {
                 message("Retrieving user information from database...");
                 setUserInformation(domain, user);
@@ -467,7 +467,7 @@ namespace Priveren.Web.Utility
 
         private static void processEmailAddressEx(string domain, string user, string entry)
         {
-            if (userId == 0)
+            if (!test && userId == 0)
             {
                 message("Retrieving user information from database...");
                 setUserInformation(domain, user);
@@ -676,7 +676,7 @@ namespace Priveren.Web.Utility
 
         private static void processDistributionList(string domain, string user, string list)
         {
-            if (userId == 0)
+            if (!test && userId == 0)
             {
                 message("Retrieving user information from database...");
                 setUserInformation(domain, user);
@@ -1145,7 +1145,8 @@ namespace Priveren.Web.Utility
             }
 
             // update database
-            fixUsersTable();
+            if (!test)
+                fixUsersTable();
             if (update)
             { 
                 if (updateDatabase() != 0)
