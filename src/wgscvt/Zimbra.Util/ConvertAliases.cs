@@ -590,32 +590,28 @@ namespace Priveren.Web.Utility
                                 int cnt = (int)cmd.ExecuteScalar();
                                 if ((cnt == 0) || (cnt == 2))
                                 {
-                                    // prep name and email address
-                                    string plainAddr = addr.Substring(1, addr.Length - 2);
-                                    string plainNameAddr = nameAddr;
-
                                     // add recipient
                                     cmd.CommandText = "insert into Contacts ([Name], Owner, Folder, Created, Modified, FileAs, DistList, " +
                                         "FirstName, LastName, MessageClass) values (?, ?, ?, Now(), Now(), ?, 0, ?, null, 'IPM.Contact')";
                                     _sql(string.Format("insert into Contacts ([Name], Owner, Folder, Created, Modified, FileAs, DistList, " +
-                                        "FirstName, LastName, MessageClass) values ('{0}', {1}, {2}, Now(), Now(), '{3}', 0, '{4}', null, 'IPM.Contact')", plainAddr, userId, folderId, plainNameAddr, plainAddr));
+                                        "FirstName, LastName, MessageClass) values ('{0}', {1}, {2}, Now(), Now(), '{3}', 0, '{4}', null, 'IPM.Contact')", nameAddr, userId, folderId, nameAddr, nameAddr));
                                     cmd.Parameters.Clear();
-                                    cmd.Parameters.AddWithValue("Name", plainAddr);
+                                    cmd.Parameters.AddWithValue("Name", nameAddr);
                                     cmd.Parameters.AddWithValue("Owner", userId);
                                     cmd.Parameters.AddWithValue("Folder", folderId);
-                                    cmd.Parameters.AddWithValue("FileAs", plainNameAddr);
-                                    cmd.Parameters.AddWithValue("FirstName", plainAddr);
+                                    cmd.Parameters.AddWithValue("FileAs", nameAddr);
+                                    cmd.Parameters.AddWithValue("FirstName", nameAddr);
                                     cmd.ExecuteNonQuery();
 
                                     // get contact
                                     int recordId = -1;
                                     cmd.CommandText = "select [ID] from Contacts where [Name] = ? and Owner = ? and Folder = ? and FileAs = ? and DistList = 0 and FirstName = ? and MessageClass = 'IPM.Contact'";
                                     cmd.Parameters.Clear();
-                                    cmd.Parameters.AddWithValue("Name", plainAddr);
+                                    cmd.Parameters.AddWithValue("Name", nameAddr);
                                     cmd.Parameters.AddWithValue("Owner", userId);
                                     cmd.Parameters.AddWithValue("Folder", folderId);
-                                    cmd.Parameters.AddWithValue("FileAs", plainNameAddr);
-                                    cmd.Parameters.AddWithValue("FirstName", plainAddr);
+                                    cmd.Parameters.AddWithValue("FileAs", nameAddr);
+                                    cmd.Parameters.AddWithValue("FirstName", nameAddr);
                                     OdbcDataReader reader = cmd.ExecuteReader(System.Data.CommandBehavior.SingleResult);
                                     while (reader.Read())
                                     {
@@ -633,11 +629,11 @@ namespace Priveren.Web.Utility
 
                                     // add email address
                                     cmd.CommandText = "insert into EmailAddresses ([Name], OwnerTable, OwnerID, Address) values ('Email-1', ?, ?, ?)";
-                                    _sql(string.Format("insert into EmailAddresses ([Name], OwnerTable, OwnerID, Address) values ('Email-1', '{0}', {1}, '{2}')", folderName, listId, plainAddr));
+                                    _sql(string.Format("insert into EmailAddresses ([Name], OwnerTable, OwnerID, Address) values ('Email-1', '{0}', {1}, '{2}')", folderName, listId, nameAddr));
                                     cmd.Parameters.Clear();
                                     cmd.Parameters.AddWithValue("OwnerTable", folderName);
                                     cmd.Parameters.AddWithValue("OwnerID", recordId);
-                                    cmd.Parameters.AddWithValue("Address", plainAddr);
+                                    cmd.Parameters.AddWithValue("Address", nameAddr);
                                     cmd.ExecuteNonQuery();
                                 }
                                 else if (cnt != 1)
